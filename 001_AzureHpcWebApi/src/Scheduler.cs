@@ -117,6 +117,14 @@ namespace AzureHpcWebApi
         /// </summary>
         const string webDomainTag = "cloudapp.net";
 
+        /// <summary>
+        /// Format of the web service address; {0} is the cluster name and {1} the domain suffix.
+        /// The AZUREHPC_BASE_ADDRESS environment variable replaces it, for example with
+        /// "http://127.0.0.1:8090/WindowsHPC/{0}" for the local service in stubs/HpcWebService.
+        /// </summary>
+        static readonly string baseAddressFormat =
+            Environment.GetEnvironmentVariable("AZUREHPC_BASE_ADDRESS") ?? "https://{0}.{1}/WindowsHPC/{0}";
+
         private string _baseAddr;
         /// <summary>
         /// Static, so the last Connect on any instance sets it. RemoveCurrentCredentials uses it.
@@ -135,7 +143,7 @@ namespace AzureHpcWebApi
             // No username is passed here, so a cluster without stored credentials always shows the
             // dialog.
             Connect(clusterName, null, null);
-            _baseAddr = String.Format("https://{0}.{1}/WindowsHPC/{0}", clusterName, webDomainTag);
+            _baseAddr = String.Format(baseAddressFormat, clusterName, webDomainTag);
         }
 
         /// <summary>
@@ -232,7 +240,7 @@ namespace AzureHpcWebApi
             // all HTTPS calls and accepts only certificates with no SSL policy errors.
             ServicePointManager.ServerCertificateValidationCallback = delegate(Object obj, X509Certificate cert, X509Chain chain, SslPolicyErrors errs) { return errs == SslPolicyErrors.None; };
 
-            _baseAddr = String.Format("https://{0}.{1}/WindowsHPC/{0}", clusterName, webDomainTag);
+            _baseAddr = String.Format(baseAddressFormat, clusterName, webDomainTag);
             currentDomain = String.Format("{0}.{1}", clusterName, webDomainTag);
 
             Credentials cred;

@@ -42,7 +42,8 @@ namespace CalneTix.REngine
             ipcProps["portName"] = portString;
             ipcProps["name"] = portString;
             IpcChannel channel = new IpcChannel(ipcProps, clientProvider, serverProvider);
-            ChannelServices.RegisterChannel(channel, true);
+            // Mono's IpcChannel (a Unix socket) cannot be secured; there it is registered unsecured.
+            ChannelServices.RegisterChannel(channel, (object)channel is ISecurableChannel);
 
             RemotingConfiguration.RegisterWellKnownServiceType(
                 typeof(CalneTix.RConnector.RSession), "RSession",
