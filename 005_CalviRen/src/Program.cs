@@ -172,8 +172,12 @@ namespace CalviRen
             if (mod4 > 0) { storageKey = storageKey.PadRight(storageKey.Length + 4 - mod4, '='); }
             
             StorageCredentialsAccountAndKey credentials = new StorageCredentialsAccountAndKey(storageName, storageKey);
-            // The second argument selects HTTPS endpoints for the account.
-            CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(credentials, true);
+            // The second argument selects HTTPS endpoints for the account. The CALVIREN_BLOB_ENDPOINT
+            // environment variable replaces them with one blob endpoint, such as a local server's.
+            string blobEndpoint = Environment.GetEnvironmentVariable("CALVIREN_BLOB_ENDPOINT");
+            CloudStorageAccount cloudStorageAccount = String.IsNullOrEmpty(blobEndpoint)
+                ? new CloudStorageAccount(credentials, true)
+                : new CloudStorageAccount(credentials, new Uri(blobEndpoint), null, null);
             CloudBlobClient blobClient = null;
             blobClient = cloudStorageAccount.CreateCloudBlobClient();
             CloudBlobContainer container = blobClient.GetContainerReference(containerName);
