@@ -85,7 +85,12 @@ namespace CalneTix.REngine
                     rInvisibleForm.Show();
                     System.Threading.Thread.Sleep(1000 * 5);
                     rInvisibleForm.Dispose();
-                    parentProcess.WaitForExit();
+                    // Mono's WaitForExit returns at once for a process that is not its child, so the
+                    // parent is polled.
+                    while (!parentProcess.HasExited)
+                    {
+                        Thread.Sleep(500);
+                    }
                 }
             }
             finally

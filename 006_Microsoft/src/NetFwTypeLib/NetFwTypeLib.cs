@@ -84,6 +84,11 @@ namespace NetFwTypeLib
         get; }
     }
 
+    [ComImport, TypeIdentifier, Guid("9C27C8DA-189B-4DDE-89F7-8B39A316782C")]
+    public interface INetFwRule2 : INetFwRule
+    {
+    }
+
     [ComImport, TypeIdentifier, Guid("B21563FF-D696-4222-AB46-4E89B73AB34A")]
     public interface INetFwRule3 : INetFwRule2, INetFwRule
     {
