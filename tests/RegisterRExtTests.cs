@@ -12,7 +12,7 @@ namespace Tests
             string binn = Path.Combine(Path.GetTempPath(), "sqltest", "MSSQL", "Binn");
             Directory.CreateDirectory(binn);
             string output;
-            Assert.AreEqual(0, Run.Exit("RegisterRExt.exe", "/install /userpoolsize:0 /sqlbinnpath:" + binn + " /instance:INST1,1433", out output), output);
+            Assert.AreEqual(0, Run.Exit("RegisterRExt.exe", "/install /user:sa /password:pw /userpoolsize:0 /sqlbinnpath:" + binn + " /instance:INST1,1433", out output), output);
             Assert.IsTrue(File.Exists(Path.Combine(binn, "REngine.exe")));
             StringAssert.Contains("INSTANCE_NAME=INST1", File.ReadAllText(Path.Combine(binn, "RExtension.config")));
 

@@ -1,7 +1,7 @@
 /*
  * Command line switches of the form /name or /name:value (a leading '-' works too). A switch
- * matches a name when it is a prefix of that name at least minLength characters long, ignoring
- * case, so "/inst:X" fills "instance" as well as "/instance:X".
+ * matches only its own full name, ignoring case, so "/user:sa" fills "user" and never
+ * "userpoolsize"; a switch shorter than minLength never matches.
  */
 namespace utility
 {
@@ -45,7 +45,7 @@ namespace utility
                     return false;
                 }
                 string key = arg.Substring(1).Split(':')[0];
-                return key.Length >= minLength && name.StartsWith(key, StringComparison.OrdinalIgnoreCase);
+                return key.Length >= minLength && name.Equals(key, StringComparison.OrdinalIgnoreCase);
             });
         }
     }
