@@ -36,7 +36,6 @@ namespace Tests
         public void JobLifecycleAgainstTheService()
         {
             Scheduler scheduler = new Scheduler();
-            scheduler.SetCredentials("c1", "hpcuser", "hpcpass");
             scheduler.Connect("c1", "hpcuser", "hpcpass");
             SchedulerJob job = scheduler.CreateJob();
             Assert.AreEqual(JobState.Configuring, job.State);
@@ -52,6 +51,7 @@ namespace Tests
             }
             job.SetEnvironmentVariable("MODE", "test");
             scheduler.SubmitJob(job, null, null);
+            job.AddTasksToCloud();
 
             HpcWebService.Job held = service.Jobs[job.Id];
             Assert.AreEqual(new[] { "echo a", "echo b" }, held.Tasks.Select(t => t["CommandLine"]).ToArray());
@@ -67,7 +67,7 @@ namespace Tests
 
             scheduler.CancelJob(job.Id, "stop");
             Assert.AreEqual(JobState.Canceled, scheduler.OpenJob(job.Id).State);
-            Assert.AreEqual("I canceled it!", held.CancelMessage);
+            Assert.AreEqual("stop", held.CancelMessage);
         }
 
         [Test]

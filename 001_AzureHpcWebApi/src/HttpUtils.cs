@@ -23,6 +23,7 @@ namespace AzureHpcWebApi
         {
             if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
             {
+                response.Close();
                 throw new WebException(String.Format("{0}: {1}", (int)response.StatusCode, response.StatusDescription));
             }
         }
@@ -43,6 +44,7 @@ namespace AzureHpcWebApi
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 Scheduler.RemoveCurrentCredentials();
+                response.Close();
                 throw new InvalidCredentialException("The Hpc Web Service refused the credentials.", x);
             }
 

@@ -244,13 +244,13 @@ namespace AzureHpcWebApi
             currentDomain = String.Format("{0}.{1}", clusterName, webDomainTag);
 
             Credentials cred;
-            // Stored credentials take precedence over the arguments. Only the username is passed
-            // on with a null password, so the dialog still appears, prefilled with that name.
+            // Stored credentials take precedence over the arguments. Without them the arguments are
+            // stored, and a missing username or password opens the dialog, prefilled with the name.
             if (!_credentialsLookup.TryGetValue(currentDomain, out cred))
             {
                 // Throws InvalidCredentialException if the dialog is cancelled. The base address
                 // and current domain have already switched to the new cluster by then.
-                SetCredentials(clusterName, username, null);
+                SetCredentials(clusterName, username, password);
                 cred = _credentialsLookup[currentDomain];
             }
 
@@ -351,8 +351,7 @@ namespace AzureHpcWebApi
         {
             try
             {
-                // Posts all held tasks before the submit call. Calling SubmitJob again posts them
-                // again.
+                // Posts the held tasks not yet posted before the submit call.
                 job.AddTasksToCloud();
 
                 HttpWebRequest request = RequestFactory.CreateRequest(String.Format(_baseAddr + "/Job/{0}/Submit", job.Id), "POST");
@@ -396,7 +395,7 @@ namespace AzureHpcWebApi
             {
                 HttpWebRequest request = RequestFactory.CreateRequest(
                     String.Format(_baseAddr + "/Job/{0}/Cancel?Forced={1}", jobId, false), "POST");
-                HttpUtils.WriteStringToRequestBody(request, "I canceled it!");
+                HttpUtils.WriteStringToRequestBody(request, message);
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 HttpUtils.HandleAnyHttpErrors(response);
                 response.GetResponseStream().Close();

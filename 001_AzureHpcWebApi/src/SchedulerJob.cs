@@ -17,8 +17,8 @@ namespace AzureHpcWebApi
         private string _baseAddress;
 
         /// <summary>
-        /// Tasks are held locally until AddTasksToCloud posts them. Only AddTask changes this list,
-        /// so each post sends every task added so far.
+        /// Tasks are held locally until AddTasksToCloud posts them; each posted task leaves the list,
+        /// so a later post sends only the tasks added since.
         /// </summary>
         private List<SchedulerTask> _tasks = new List<SchedulerTask>();
 
@@ -88,7 +88,7 @@ namespace AzureHpcWebApi
         {
             try
             {
-                foreach (SchedulerTask task in _tasks)
+                foreach (SchedulerTask task in _tasks.ToArray())
                 {
                     // Sends one POST per task, in the order they were added.
                     HttpWebRequest request = RequestFactory.CreateRequest(_baseAddress + "/Job/" + _id + "/Tasks", "POST");
@@ -97,6 +97,7 @@ namespace AzureHpcWebApi
                     HttpUtils.HandleAnyHttpErrors(response);
                     response.GetResponseStream().Close();
                     response.Close();
+                    _tasks.Remove(task);
                 }
             }
             catch (Exception x)

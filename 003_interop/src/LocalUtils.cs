@@ -28,13 +28,13 @@ public static class LocalUtils
         {
             AssemblyName TestAssembly = TheReferences[iAssembly];
             // Only the simple name before the first comma is compared, so version, culture and key
-            // are ignored. Both names must contain a comma, or Substring throws.
+            // are ignored. A requested name without a comma is a simple name as a whole.
             if (TestAssembly.FullName.Substring(0, TestAssembly.FullName.IndexOf(",")) ==
-                args.Name.Substring(0, args.Name.IndexOf(",")))
+                args.Name.Split(',')[0])
             {
                 // If we found the required DLL, return the path to that DLL
                 theFile = Path.Combine(theDir, String.Concat(
-                    args.Name.Substring(0, args.Name.IndexOf(",")), ".dll"));
+                    args.Name.Split(',')[0], ".dll"));
                 break;
             }
         }

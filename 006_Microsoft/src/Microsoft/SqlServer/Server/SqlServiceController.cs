@@ -109,7 +109,15 @@ namespace Microsoft.SqlServer.Server
                 {
                     Logger.WriteInfo("Starting service {0}...", service.ServiceName);
                     servicesStarted.Add(service);
-                    service.Start();
+                    // A paused service is continued, and one already starting is only waited for.
+                    if (status == ServiceControllerStatus.Paused)
+                    {
+                        service.Continue();
+                    }
+                    else if (status == ServiceControllerStatus.Stopped)
+                    {
+                        service.Start();
+                    }
                     // WaitForStatus throws System.ServiceProcess.TimeoutException if Running is
                     // not reached within the configured wait.
                     service.WaitForStatus(ServiceControllerStatus.Running, ServiceWaitTimeInSecs);
@@ -135,6 +143,9 @@ namespace Microsoft.SqlServer.Server
                 {
                     Logger.WriteInfo("Stopping service {0}...", service.ServiceName);
                     servicesStopped.Add(service);
+                    // Stop also stops the running services that depend on this one, so they are
+                    // recorded too and start again with it.
+                    servicesStopped.AddRange(service.DependentServices.Where(dependent => dependent.Status == ServiceControllerStatus.Running));
                     service.Stop();
                     service.WaitForStatus(ServiceControllerStatus.Stopped, ServiceWaitTimeInSecs);
                 }

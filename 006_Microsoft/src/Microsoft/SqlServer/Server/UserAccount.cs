@@ -127,7 +127,7 @@ namespace Microsoft.SqlServer.Server
         /// </summary>
         ~UserAccount()
         {
-            Dispose(true);
+            Dispose(false);
         }
 
         /// <summary>
