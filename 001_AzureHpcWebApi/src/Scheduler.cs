@@ -101,7 +101,7 @@ namespace AzureHpcWebApi
 
         [DllImport("credui", CharSet = CharSet.Unicode)]
         private static extern CredUIReturnCodes CredUIPromptForCredentialsW(
-            ref CREDUI_INFO creditUR,
+            ref CREDUI_INFO credUiInfo,
             string targetName,
             IntPtr reserved1,
             int iError,
@@ -258,10 +258,8 @@ namespace AzureHpcWebApi
             _username = cred.username;
             _password = cred.password;
 
-            NetworkCredential cred2 = new NetworkCredential(_username, _password);
-
             // Static, so this affects requests of every Scheduler and job, not only this instance.
-            RequestFactory.Credentials = cred2;
+            RequestFactory.Credentials = new NetworkCredential(_username, _password);
         }
 
         /// <summary>

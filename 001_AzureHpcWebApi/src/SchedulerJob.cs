@@ -70,8 +70,7 @@ namespace AzureHpcWebApi
         public SchedulerTask CreateTask()
         {
             // The task is not attached to this job; call AddTask to include it.
-            SchedulerTask task = new SchedulerTask();
-            return task;
+            return new SchedulerTask();
         }
 
         /// <summary>

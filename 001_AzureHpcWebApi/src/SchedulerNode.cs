@@ -122,10 +122,7 @@ namespace AzureHpcWebApi
         }
 
         public event EventHandler<NodeStateEventArg> OnNodeState;
-        /// <summary>
-        /// Shares the name of the reachable helper and is told apart only by its argument type.
-        /// </summary>
-        private void FireNodeReachable(object sender, NodeStateEventArg arg)
+        private void FireNodeState(object sender, NodeStateEventArg arg)
         {
             if (OnNodeState != null)
                 OnNodeState(sender, arg);
