@@ -77,7 +77,6 @@ public static class HpcGlobals
     {
         get
         {
-            Exception eObj = null;
             // Created on first use. If construction throws, the field stays null and the next
             // access tries again.
             if (_scheduler == null)
@@ -88,9 +87,8 @@ public static class HpcGlobals
                 }
                 catch (Exception _e)
                 {
-                    eObj = _e;
                     // The original error is kept as the inner exception.
-                    throw new ApplicationException("System Error: Could not create AzureHPCWebApi scheduler.", eObj); 
+                    throw new ApplicationException("System Error: Could not create AzureHPCWebApi scheduler.", _e); 
                 }
             }
             return _scheduler;

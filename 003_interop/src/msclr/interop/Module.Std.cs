@@ -7,7 +7,7 @@ internal partial class Module
     /// <summary>
     /// Releases a native string block: the 32 bytes are cleared, leaving an empty block.
     /// </summary>
-    internal static unsafe void jt(std.NativeBlock32* block, [MarshalAs(UnmanagedType.U1)] bool built, ulong newSize)
+    internal static unsafe void TidyBlock(std.NativeBlock32* block, [MarshalAs(UnmanagedType.U1)] bool built, ulong newSize)
     {
         *block = default(std.NativeBlock32);
     }
@@ -15,7 +15,7 @@ internal partial class Module
     /// <summary>
     /// Copies the 32 bytes of the source block into the target.
     /// </summary>
-    internal static unsafe void jp(std.NativeBlock32* target, std.NativeBlock32* source)
+    internal static unsafe void CopyBlock(std.NativeBlock32* target, std.NativeBlock32* source)
     {
         *target = *source;
     }
@@ -23,21 +23,21 @@ internal partial class Module
     /// <summary>
     /// The iterator owns no memory, so destroying it releases nothing.
     /// </summary>
-    internal static unsafe void jw(std.NativeIterator* iterator)
+    internal static unsafe void ReleaseIterator(std.NativeIterator* iterator)
     {
     }
 
     /// <summary>
     /// The facet owns no memory, so destroying it releases nothing.
     /// </summary>
-    internal static unsafe void jy(std.NativeFacet* facet)
+    internal static unsafe void ReleaseFacet(std.NativeFacet* facet)
     {
     }
 
     /// <summary>
     /// The lock object is the target of the GCHandle that gcHandlePointer holds, or null.
     /// </summary>
-    internal static object lw()
+    internal static object GetLockObject()
     {
         ValueType held = GetHeldObject();
         return held == null ? null : ((GCHandle)held).Target;

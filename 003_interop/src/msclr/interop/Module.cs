@@ -141,7 +141,7 @@ internal partial class Module
         Exception err;
         // Set to true only after Connect returns. It ends the loop with success and also decides
         // whether the exception after the loop is thrown.
-        bool bHandledError = false;
+        bool bConnected = false;
 
         dWaitTimeout = 15000;  /* Total wait in ms */
         dWaitTime = 1000;      /* Starting wait time */
@@ -152,12 +152,12 @@ internal partial class Module
         {
             // Reset before each attempt so an earlier value cannot be mistaken for this attempt's
             // result.
-            bHandledError = false;
+            bConnected = false;
 
             try
             {
                 HpcGlobals.Scheduler.Connect(strClusterHeadName);
-                bHandledError = true;
+                bConnected = true;
             }
             catch(Exception _err)
             {
@@ -165,10 +165,10 @@ internal partial class Module
                 // never null once an attempt has failed.
                 err = _err;
             }
-            if (!bHandledError)
+            if (!bConnected)
             {
                 // Credential errors will not fix themselves, so they skip the waits and fall
-                // through to the loop exit with bHandledError still false.
+                // through to the loop exit with bConnected still false.
                 if (!(err is System.Security.Authentication.InvalidCredentialException))
                 {
                     // The cast drops any fraction, but dTotalWait below adds the unrounded value.
@@ -199,7 +199,7 @@ internal partial class Module
             // without sleeping.
             bLoopContinueFlag = false;
         }
-        if (!bHandledError)
+        if (!bConnected)
         {
             throw new ApplicationException(String.Format("Error: Unable to connect to cluster {0}. Check your internet connectivity, and that the cluster is online. (Base error: {1})", strClusterHeadName, err.Message));
         }
@@ -210,25 +210,25 @@ internal partial class Module
         // The guard stops self-assignment from destroying the source before it is copied.
         if (target != _Right)
         {
-            jt(target, true, 0UL);
-            jp(target, _Right);
+            TidyBlock(target, true, 0UL);
+            CopyBlock(target, _Right);
         }
         return target;
     }
 
     internal static unsafe void DestroyNativeBlock(std.NativeBlock32* block)
     {
-        jt(block, true, 0UL);
+        TidyBlock(block, true, 0UL);
     }
 
     internal static unsafe void DestroyIterator(std.NativeIterator* iterator)
     {
-        jw(iterator);
+        ReleaseIterator(iterator);
     }
 
     internal static unsafe void DestroyFacet(std.NativeFacet* facet)
     {
-        jy(facet);
+        ReleaseFacet(facet);
     }
 
     internal static unsafe void FreeOpaqueHandle(msclr.interop.details.NativeHandle8* handle)
@@ -279,19 +279,19 @@ internal partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasLockObject()
     {
-        return lw() != null;
+        return GetLockObject() != null;
     }
 
     [DebuggerStepThrough, SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(lw());
+        Monitor.Enter(GetLockObject());
     }
 
     [DebuggerStepThrough, SecurityCritical]
     internal static void ExitLock()
     {
-        Monitor.Exit(lw());
+        Monitor.Exit(GetLockObject());
     }
 
     [SecurityCritical, DebuggerStepThrough]
@@ -490,7 +490,7 @@ namespace std
         [SpecialName]
         public static unsafe void DestroyBlock(NativeBlock32* block)
         {
-            Module.jt(block, true, 0UL);
+            Module.TidyBlock(block, true, 0UL);
         }
     }
 
