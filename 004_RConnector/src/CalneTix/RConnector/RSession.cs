@@ -31,7 +31,7 @@ namespace CalneTix.RConnector
 				current = this;
 				if (mainLoop != null)
 					return;
-				Module1.LoadR();
+				RNative.LoadR();
 				mainLoop = new R_MainLoopThread((R_API*)Marshal.AllocHGlobal(sizeof(R_API)));
 				R_MainLoopThread.currentSessionState = new SessionStateInfo();
 				readConsole = OnReadConsole;
@@ -60,18 +60,18 @@ namespace CalneTix.RConnector
 		static void Run()
 		{
 			// Mono keeps its own signal handlers, and this thread's stack is not the one R measured.
-			Marshal.WriteInt32(Module1.Symbol("R_SignalHandlers"), 0);
+			Marshal.WriteInt32(RNative.Symbol("R_SignalHandlers"), 0);
 			string[] argv = { "REngine", "--no-save", "--no-restore", "--silent" };
-			Module1.Function<InitializeR>("Rf_initialize_R")(argv.Length, argv);
-			Marshal.WriteIntPtr(Module1.Symbol("R_CStackLimit"), new IntPtr(-1));
-			Marshal.WriteInt32(Module1.Symbol("R_Interactive"), 1);
-			Marshal.WriteIntPtr(Module1.Symbol("R_Outputfile"), IntPtr.Zero);
-			Marshal.WriteIntPtr(Module1.Symbol("R_Consolefile"), IntPtr.Zero);
-			Marshal.WriteIntPtr(Module1.Symbol("ptr_R_WriteConsole"), IntPtr.Zero);
-			Marshal.WriteIntPtr(Module1.Symbol("ptr_R_WriteConsoleEx"), Marshal.GetFunctionPointerForDelegate(writeConsole));
-			Marshal.WriteIntPtr(Module1.Symbol("ptr_R_ReadConsole"), Marshal.GetFunctionPointerForDelegate(readConsole));
-			Module1.Function<RunMainLoop>("setup_Rmainloop")();
-			Module1.Function<RunMainLoop>("run_Rmainloop")();
+			RNative.Function<InitializeR>("Rf_initialize_R")(argv.Length, argv);
+			Marshal.WriteIntPtr(RNative.Symbol("R_CStackLimit"), new IntPtr(-1));
+			Marshal.WriteInt32(RNative.Symbol("R_Interactive"), 1);
+			Marshal.WriteIntPtr(RNative.Symbol("R_Outputfile"), IntPtr.Zero);
+			Marshal.WriteIntPtr(RNative.Symbol("R_Consolefile"), IntPtr.Zero);
+			Marshal.WriteIntPtr(RNative.Symbol("ptr_R_WriteConsole"), IntPtr.Zero);
+			Marshal.WriteIntPtr(RNative.Symbol("ptr_R_WriteConsoleEx"), Marshal.GetFunctionPointerForDelegate(writeConsole));
+			Marshal.WriteIntPtr(RNative.Symbol("ptr_R_ReadConsole"), Marshal.GetFunctionPointerForDelegate(readConsole));
+			RNative.Function<RunMainLoop>("setup_Rmainloop")();
+			RNative.Function<RunMainLoop>("run_Rmainloop")();
 		}
 
 		/// <summary>

@@ -15,15 +15,14 @@ namespace CalneTix.RConnector
 			execReturnText = new StringBuilder();
 			currentIOEventArgs = new IOEventArgs();
 
-			Module1.rz = rAPI;
+			RNative.rApi = rAPI;
 		}
 
 		internal string RCommandLine
 		{
 			get
 			{
-				string result = rCommandLine;
-				return result;
+				return rCommandLine;
 			}
 			set
 			{
@@ -70,7 +69,7 @@ namespace CalneTix.RConnector
 				bAbortStarted = true;
 				// Sends a Ctrl+Break to the console's process group to interrupt a running
 				// computation.
-				Module1.GenerateConsoleCtrlEvent(1u, 0u);
+				RNative.GenerateConsoleCtrlEvent(1u, 0u);
 			}
 		}
 

@@ -6,9 +6,9 @@ using System.Runtime.InteropServices;
 /// Module globals of the connector: the R API table that the main loop thread uses, and the
 /// R shared library that the session loads from R_HOME.
 /// </summary>
-internal static class Module1
+internal static class RNative
 {
-	internal static unsafe R_API* rz;
+	internal static unsafe R_API* rApi;
 
 	[DllImport("kernel32.dll")]
 	internal static extern int GenerateConsoleCtrlEvent(uint ctrlEvent, uint processGroupId);
