@@ -39,8 +39,7 @@ namespace CalviRen
                 string syncType = args[0].ToLower();
                 if (!valid.Contains(syncType))
                 {
-                    string error = "Invaild Parameters: " + syncType;
-                    throw new ApplicationException(error);
+                    throw new ApplicationException("Invaild Parameters: " + syncType);
                 }
 
                 string storageName = args[2].ToLower();
@@ -178,24 +177,20 @@ namespace CalviRen
             CloudStorageAccount cloudStorageAccount = String.IsNullOrEmpty(blobEndpoint)
                 ? new CloudStorageAccount(credentials, true)
                 : new CloudStorageAccount(credentials, new Uri(blobEndpoint), null, null);
-            CloudBlobClient blobClient = null;
-            blobClient = cloudStorageAccount.CreateCloudBlobClient();
-            CloudBlobContainer container = blobClient.GetContainerReference(containerName);
-            return container;
+            CloudBlobClient blobClient = cloudStorageAccount.CreateCloudBlobClient();
+            return blobClient.GetContainerReference(containerName);
         }
 
         public static bool FileNameMatch(string pattern, string fileName)
         {
-            Regex globToRegEx = FindFilesPatternToRegex.Convert(pattern);
-            bool matched = globToRegEx.IsMatch(fileName);
-            return matched;
+            return FindFilesPatternToRegex.Convert(pattern).IsMatch(fileName);
         }
 
         internal static class FindFilesPatternToRegex
         {
             private static Regex HasQuestionMarkRegEx = new Regex(@"\?", RegexOptions.Compiled);
-            private static Regex IlegalCharactersRegex = new Regex("[" + @"\/:<>|" + "\"]", RegexOptions.Compiled);
-            private static Regex CatchExtentionRegex = new Regex(@"^\s*.+\.([^\.]+)\s*$", RegexOptions.Compiled);
+            private static Regex IllegalCharactersRegex = new Regex("[" + @"\/:<>|" + "\"]", RegexOptions.Compiled);
+            private static Regex CatchExtensionRegex = new Regex(@"^\s*.+\.([^\.]+)\s*$", RegexOptions.Compiled);
             private static string NonDotCharacters = @"[^.]*";
             public static Regex Convert(string pattern)
             {
@@ -212,11 +207,11 @@ namespace CalviRen
                 }
                 // Path separators and other characters invalid in file names are rejected, so the
                 // pattern can only match a bare file name.
-                if (IlegalCharactersRegex.IsMatch(pattern))
+                if (IllegalCharactersRegex.IsMatch(pattern))
                 {
                     throw new ArgumentException("Patterns contains ilegal characters.");
                 }
-                bool hasExtension = CatchExtentionRegex.IsMatch(pattern);
+                bool hasExtension = CatchExtensionRegex.IsMatch(pattern);
                 bool matchExact = false;
                 if (HasQuestionMarkRegEx.IsMatch(pattern))
                 {
@@ -227,7 +222,7 @@ namespace CalviRen
                     // A three-character extension keeps the match open: "*.txt" becomes
                     // ^.*\.txt[^.]*$ and also matches "a.txta". Any other extension length, or any
                     // '?', matches exactly.
-                    matchExact = CatchExtentionRegex.Match(pattern).Groups[1].Length != 3;
+                    matchExact = CatchExtensionRegex.Match(pattern).Groups[1].Length != 3;
                 }
                 // Everything is escaped first, so only '*' and '?' act as wildcards; all other
                 // characters match literally and case is ignored.
@@ -242,8 +237,7 @@ namespace CalviRen
                     }
                 }
                 regexString += "$";
-                Regex regex = new Regex(regexString, RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                return regex;
+                return new Regex(regexString, RegexOptions.Compiled | RegexOptions.IgnoreCase);
             }
         }
     }
