@@ -7,7 +7,6 @@ namespace Microsoft.SqlServer.Server
     using System;
     using System.Configuration;
     using System.IO;
-    using utility;
 
     internal static class FileInstaller
     {

@@ -9,7 +9,6 @@ namespace Microsoft.SqlServer.Server
     using System.IO;
     using System.Linq;
     using System.Security.AccessControl;
-    using utility;
 
     internal static class Settings
     {

@@ -441,9 +441,9 @@ namespace Microsoft.SqlServer.Server
             // UserAccountPasswordPrefix setting is placed before them; a missing setting adds
             // nothing.
             byte[] inputKey = new byte[96];
-            using (RNGCryptoServiceProvider kg = new RNGCryptoServiceProvider())
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
             {
-                kg.GetBytes(inputKey);
+                rng.GetBytes(inputKey);
             }
             return ConvertToSecureString(ConfigurationManager.AppSettings["UserAccountPasswordPrefix"] + System.Convert.ToBase64String(inputKey));
         }
